@@ -77,6 +77,8 @@ namespace HSSmartCardProcessorExample
                 return 1;
             }
 
+            Console.WriteLine($"SetupProcessor: {plugin.SetupProcessor(new Dictionary<string, string>())}");
+
             var instances = new object[2];
 
             for (int i = 0; i < instances.Length; i++)

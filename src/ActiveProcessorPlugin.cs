@@ -104,7 +104,7 @@ namespace HSSmartCardProcessor
             {
                 // The cast to CommonReturnCode assumes the invoked entry point returns that enum.
                 // Any other return type throws InvalidCastException here.
-                returnCode = (CommonReturnCode)this._methods.GetInstance.Invoke(null, new object[] { initializeArguments });
+                returnCode = (CommonReturnCode)this._methods.SetupProcessor.Invoke(null, new object[] { initializeArguments, this._pluginFlags });
             }
 
             return returnCode;

@@ -133,6 +133,19 @@ namespace HSSmartCardProcessor.Tests
         }
 
         [Fact]
+        public void SetupProcessorRunsThePluginsSetupAgain()
+        {
+            Load(Namespace + nameof(RecordingPlugin), new Dictionary<string, string>());
+            var arguments = new Dictionary<string, string> { { "reader", "2" } };
+
+            Assert.Equal(CommonReturnCode.CommonReturnCode_SUCCESS, this._plugin.SetupProcessor(arguments));
+            Assert.Equal(arguments, RecordingPlugin.Arguments);
+
+            RecordingPlugin.Result = CommonReturnCode.CommonReturnCode_EC_INVALID_OUTPUT;
+            Assert.Equal(CommonReturnCode.CommonReturnCode_EC_INVALID_OUTPUT, this._plugin.SetupProcessor(arguments));
+        }
+
+        [Fact]
         public void GetProcessorInstancePassesArgumentsAndReturnsThePluginsObject()
         {
             Load(Namespace + nameof(RecordingPlugin), new Dictionary<string, string>());
