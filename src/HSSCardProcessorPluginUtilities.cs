@@ -213,6 +213,9 @@ namespace HSSmartCardProcessor
                                               CommonReturnCode.CommonReturnCode_EC_INVALID_OUTPUT);
                 }
 
+                // An unloaded domain throws on FriendlyName, so the name is taken before the unload.
+                string domainName = processorPlugin.DomainInstance.FriendlyName;
+
                 // Once this succeeds, no entry point of the plugin may be invoked again, because
                 // its code lived in the unloaded domain.
                 result = Utilities.UnloadAssemblyAppDomain(processorPlugin.DomainInstance);
@@ -222,8 +225,7 @@ namespace HSSmartCardProcessor
                     throw new CommonException($"UnLoadAssemblyAppDomain failed",result);
                 }
 
-                // FriendlyName is read from the AppDomain object after the unload call succeeds.
-                LogManager.GetCurrentClassLogger()?.Info($"Unloaded Application Domain '{processorPlugin.DomainInstance.FriendlyName}' for Assembly $'{processorPlugin.AssemblyDLLPath}'");
+                LogManager.GetCurrentClassLogger()?.Info($"Unloaded Application Domain '{domainName}' for Assembly $'{processorPlugin.AssemblyDLLPath}'");
             }
             catch (Exception excep)
             {

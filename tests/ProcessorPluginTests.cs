@@ -180,5 +180,17 @@ namespace HSSmartCardProcessor.Tests
 
             Assert.Equal(CommonReturnCode.CommonReturnCode_EC_NOT_IMPLEMENTED, this._plugin.TearDownProcessor());
         }
+
+        [Fact]
+        public void UnLoadProcessorPluginUnloadsTheDomainAndClearsTheReference()
+        {
+            Load(Namespace + nameof(RecordingPlugin), new Dictionary<string, string>());
+            AppDomain domain = this._plugin.DomainInstance;
+
+            Assert.Equal(CommonReturnCode.CommonReturnCode_SUCCESS, HSSCardProcessorPluginUtilities.UnLoadProcessorPlugin(ref this._plugin));
+            Assert.Null(this._plugin);
+            Assert.Throws<AppDomainUnloadedException>(() => domain.FriendlyName);
+            Assert.Equal(CommonReturnCode.CommonReturnCode_EC_INVALID_OUTPUT, HSSCardProcessorPluginUtilities.UnLoadProcessorPlugin(ref this._plugin));
+        }
     }
 }
