@@ -104,7 +104,7 @@ namespace HSUtils
             {
                 if (domain != null)
                 {
-                    AppDomain.Unload(domain);
+                    UnloadAssemblyAppDomain(domain);
                 }
 
                 LogManager.GetCurrentClassLogger()?.Error($"Exception occurred - {excep.Message}.");
