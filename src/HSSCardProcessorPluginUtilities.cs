@@ -175,6 +175,12 @@ namespace HSSmartCardProcessor
                     exceptionInfo = $"Exception occurred - {excep.Message}.";
                 }
 
+                // No plugin took ownership of the created domain, so it is unloaded here.
+                if (createdDomain != null)
+                {
+                    Utilities.UnloadAssemblyAppDomain(createdDomain);
+                }
+
                 LogManager.GetCurrentClassLogger()?.Error(exceptionInfo);
             }
             finally
