@@ -110,12 +110,12 @@ namespace HSSmartCardProcessor
                 SCardProcessorPluginFlags pluginFlags = SCardProcessorPluginFlags.None;
                 // The arguments array is kept in a variable because Invoke writes ref and out
                 // results back into it. Index 1 holds the flags that setup reports.
-                var helper = new object[] { initializeArguments, pluginFlags };
+                var setupArguments = new object[] { initializeArguments, pluginFlags };
 
                 //
                 // Perform processor-specific initialization tasks
                 //
-                result = (CommonReturnCode)setupProcessorMethodInfo.Invoke(null, helper);
+                result = (CommonReturnCode)setupProcessorMethodInfo.Invoke(null, setupArguments);
 
                 // If setup returns a non-success code, the load stops. The plugin's own code is
                 // rethrown as the method result.
@@ -127,7 +127,7 @@ namespace HSSmartCardProcessor
                 //
                 // Capture output data for horsepower to build injected helper interface
                 //
-                pluginFlags = (SCardProcessorPluginFlags)helper[1];
+                pluginFlags = (SCardProcessorPluginFlags)setupArguments[1];
 
                 //
                 // Create instance of injected helper methods encapsulator
