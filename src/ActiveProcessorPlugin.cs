@@ -40,19 +40,19 @@ namespace HSSmartCardProcessor
         /// <param name="pluginFlags"></param>
         /// <param name="assemblyDLLPath"></param>
         /// <param name="className"></param>
-        /// <param name="domainName"></param>
+        /// <param name="domainInstance"></param>
         /// <param name="methods"></param>
         /// <exception cref="CommonException"></exception>
         public ActiveProcessorPlugin(SCardProcessorPluginFlags pluginFlags,
                                      string assemblyDLLPath,
                                      string className,
-                                     AppDomain domainName,
+                                     AppDomain domainInstance,
                                      ProcessorMethods methods)
         {
             // All four inputs are required. The flags are taken as given, so None is accepted.
             if (string.IsNullOrWhiteSpace(assemblyDLLPath) ||
                 string.IsNullOrWhiteSpace(className) ||
-                domainName == null ||
+                domainInstance == null ||
                 methods == null)
             {
                 throw new CommonException($"One or more calling arguments to the constructor is invalid", CommonReturnCode.CommonReturnCode_EC_INVALID_INPUT);
@@ -62,7 +62,7 @@ namespace HSSmartCardProcessor
             // The domain is stored so that UnLoadProcessorPlugin can unload it through
             // DomainInstance.
             this._pluginFlags = pluginFlags;
-            this._domainInstance = domainName;
+            this._domainInstance = domainInstance;
             this._assemblyDLLPath = assemblyDLLPath;
             this._className = className;
             // The MethodInfo objects are static entry points, so every Invoke below passes null as
